@@ -634,7 +634,9 @@ namespace RemoteDataBridge
             g_valueA = valueA;
             g_valueB = valueB;
 
-            // Each call replaces the channel without closing the previous one.
+            // Each call aborts the previous channel, which may have faulted, before replacing it.
+            if (this.com != null)
+                ((IClientChannel)this.com).Abort();
             this.com = new ServiceWrapper<IKNmHiassWCF>(valueA, valueB).Channel;
         }
 

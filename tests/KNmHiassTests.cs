@@ -1,5 +1,6 @@
 using System;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
@@ -48,6 +49,16 @@ namespace RemoteDataBridge.Tests
         {
             host.Abort();
             host = AppServerService.Open(port);
+        }
+
+        /// <summary>The bridge's connections to the stand-in that are not yet closed.</summary>
+        int OpenConnections()
+        {
+            var n = 0;
+            foreach (var c in IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections())
+                if (c.RemoteEndPoint.Port.ToString() == port && c.State != TcpState.TimeWait && c.State != TcpState.Closed)
+                    n++;
+            return n;
         }
 
         object GetRecords(string provider, string commandText, object param)
@@ -215,6 +226,9 @@ namespace RemoteDataBridge.Tests
             DropConnection();
             Assert.Equal(0, bridge.EjecutarSQL(new object[] { "SELECT 2" }, out dataOut, out error));
             Assert.Equal("1;Ana\n2;Luis", GetRecords("RETRY", "", ""));
+            bridge.Set_Appserver("localhost", port);
+            Login("ana");
+            Assert.Equal(1, OpenConnections());
         }
 
         [Fact]
