@@ -16,7 +16,7 @@ namespace RemoteDataBridge
     public interface IKNmHiass
     {
         [ComVisible(true)]
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string host, string port);
 
         [ComVisible(true)]
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
@@ -67,8 +67,8 @@ namespace RemoteDataBridge
         private object g_data_in;
         private object g_data_out;
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_host;
+        private string g_port;
 
 
         #region IAppServer Members
@@ -620,7 +620,7 @@ namespace RemoteDataBridge
         {
             // Rebuilding the channel is required because a channel that has faulted cannot be
             // reused; the stored endpoint values from the last Set_Appserver call are used.
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
             // Replays the last login input stored by ProgramLogin, so reconnecting before any
             // successful ProgramLogin call sends a null cast to object[] and the retry fails; a
             // return value of 1 is treated as a failed login and its error text becomes the COM
@@ -629,15 +629,15 @@ namespace RemoteDataBridge
                 throw new COMException(g_Txterror);
         }
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string port)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = host;
+            g_port = port;
 
             // Each call aborts the previous channel, which may have faulted, before replacing it.
             if (this.com != null)
                 ((IClientChannel)this.com).Abort();
-            this.com = new ServiceWrapper<IKNmHiassWCF>(valueA, valueB).Channel;
+            this.com = new ServiceWrapper<IKNmHiassWCF>(host, port).Channel;
         }
 
 

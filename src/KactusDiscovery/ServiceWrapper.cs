@@ -9,13 +9,11 @@ namespace KactusDiscovery
     {
         public T Channel { get; private set; }
 
-        /// <param name="valueA">The application server's host name.</param>
-        /// <param name="valueB">The application server's port.</param>
-        public ServiceWrapper(string valueA, string valueB)
+        public ServiceWrapper(string host, string port)
         {
             // The contract requires a session, which net.tcp gives.
             var factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None),
-                new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/" + typeof(T).Name));
+                new EndpointAddress("net.tcp://" + host + ":" + port + "/" + typeof(T).Name));
             Channel = factory.CreateChannel();
         }
     }
