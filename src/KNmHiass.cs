@@ -205,8 +205,7 @@ namespace RemoteDataBridge
             catch (CommunicationException exc)
             {
                 InicializaServer();
-                var lResult = this.com.AS_DataRequest(ProviderName, lParams);
-                return lResult;
+                return this.com.AS_DataRequest(ProviderName, lParams);
             }
             catch (TimeoutException exc)
             {
@@ -234,8 +233,7 @@ namespace RemoteDataBridge
             catch (CommunicationException exc)
             {
                 InicializaServer();
-                var lResult = this.com.AS_GetProviderNames();
-                return lResult;
+                return this.com.AS_GetProviderNames();
             }
             catch (TimeoutException exc)
             {
@@ -261,8 +259,7 @@ namespace RemoteDataBridge
             catch (CommunicationException exc)
             {
                 InicializaServer();
-                var lResult = this.com.AS_GetParams(ProviderName, ref OwnerData);
-                return lResult;
+                return this.com.AS_GetParams(ProviderName, ref OwnerData);
             }
             catch (TimeoutException exc)
             {
@@ -288,8 +285,7 @@ namespace RemoteDataBridge
             catch (CommunicationException exc)
             {
                 InicializaServer();
-                var lResult = this.com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
-                return lResult;
+                return this.com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
             }
             catch (TimeoutException exc)
             {
@@ -507,9 +503,7 @@ namespace RemoteDataBridge
             {
                 var lParams = (object[])pDataIN;
 
-                var lvalor = this.com.GenerarRMT(lParams);
-
-                return lvalor;
+                return this.com.GenerarRMT(lParams);
             }
             catch (FaultException exc)
             {
